@@ -85,7 +85,7 @@ namespace Brarovo.Card.Hibernate
         /// <summary>
         ///     Возращает фильтр IS_DELETED
         /// </summary>
-        public static ICriterion GetDeletionCriterion(string alias, bool deleted)
+        public static ICriterion GetDeletionCriterion(string alias, bool deleted = false, bool bypassFilter = false)
         {
             return GetBoolCriterion(alias, "IsDeleted", deleted);
         }
@@ -110,7 +110,7 @@ namespace Brarovo.Card.Hibernate
         /// The SQL-text form of GetDeletionCriterion: not-deleted also accepts NULL, e.g.
         /// "(st.IsDeleted &lt;&gt; 1 or st.IsDeleted is null)".
         /// </summary>
-        public static string GetDeletionStringFilter(string alias, bool deleted)
+        public static string GetDeletionStringFilter(string alias, bool deleted = false, bool bypassFilter = false)
         {
             string prop = GetProperty(alias, "IsDeleted");
             return String.Format(deleted
@@ -464,10 +464,10 @@ namespace Brarovo.Card.Hibernate
         /// A list wrapper that makes the collection persister treat every element as a new row to
         /// insert. For Guid-keyed entries it supplies the entity's own Id as the row identifier.
         /// </summary>
-        private sealed class StatatelessPersistentListForInsert : PersistentList
+        private sealed class StatatelessPersistentListForInsert : NHibernate.Collection.Generic.PersistentGenericList<object>
         {
             public StatatelessPersistentListForInsert(ISessionImplementor session, IList list)
-                : base(session, list)
+                : base(session, list.Cast<object>().ToList())
             {
             }
             public override bool NeedsInserting(object entry, int i, NHibernate.Type.IType elemType)

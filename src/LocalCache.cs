@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Threading;
+using System.Threading.Tasks;
 using NHibernate.Cache;
 using Spring.Context.Support;
 using Spring.Objects.Factory;
@@ -85,6 +86,38 @@ namespace Brarovo.Card.Hibernate
 
         public void Unlock(object key)
         {
+        }
+
+        public Task<object> GetAsync(object key, CancellationToken cancellationToken)
+        {
+            return Task.FromResult(Get(key));
+        }
+
+        public Task PutAsync(object key, object value, CancellationToken cancellationToken)
+        {
+            Put(key, value);
+            return Task.CompletedTask;
+        }
+
+        public Task RemoveAsync(object key, CancellationToken cancellationToken)
+        {
+            Remove(key);
+            return Task.CompletedTask;
+        }
+
+        public Task ClearAsync(CancellationToken cancellationToken)
+        {
+            return Task.CompletedTask;
+        }
+
+        public Task LockAsync(object key, CancellationToken cancellationToken)
+        {
+            return Task.CompletedTask;
+        }
+
+        public Task UnlockAsync(object key, CancellationToken cancellationToken)
+        {
+            return Task.CompletedTask;
         }
 
         public long NextTimestamp()

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Linq;
 using System.Collections.Generic;
-using Brarovo.Card.Common.Settings;
 using Brarovo.Card.Domain.BO;
 using Brarovo.Card.Domain.DAL;
 using Brarovo.Card.Domain.Exceptions;

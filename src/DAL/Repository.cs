@@ -218,7 +218,7 @@ namespace Brarovo.Card.Hibernate.DAL
             return GetAllFiltered(criterion);
         }
 
-        protected virtual ICriterion GetDeletionCriterion(bool deleted)
+        protected virtual ICriterion GetDeletionCriterion(bool deleted = false)
         {
             return HibernateUtil.GetDeletionCriterion(null, deleted);
         }
@@ -489,7 +489,7 @@ namespace Brarovo.Card.Hibernate.DAL
             RunSafe(() => SessionManager.RunTransacted(sessionAction), errorMessage, frontErrorMessage, p);
         }
 
-        protected virtual void RunSafeTransacted(Action<ISession> action, string errorMessage, string frontErrorMessage, params object[] p)
+        protected virtual void RunSafeTransacted(Action<ISession> action, string errorMessage, string frontErrorMessage = null, params object[] p)
         {
             RunSafe(() => SessionManager.RunTransacted(action), errorMessage, frontErrorMessage, p);
         }

@@ -4,7 +4,6 @@ using NHibernate;
 using Brarovo.Card.Domain.BO;
 using Brarovo.Card.Domain.Reporting.CardInfo;
 using Brarovo.Card.Domain.Reporting.CardOperationTurnover;
-using Brarovo.Card.Hibernate.CacheConfig;
 using System.Collections;
 
 namespace Brarovo.Card.Hibernate.Reporting {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using NHibernate;
 using Brarovo.Card.Domain.BO;
 using Brarovo.Card.Domain.Reporting.CardInfo;
-using Brarovo.Card.Hibernate.CacheConfig;
 using System.Collections;
 using Spring.Data.NHibernate.Support;
 

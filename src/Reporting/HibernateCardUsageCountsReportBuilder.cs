@@ -1,7 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using Brarovo.Card.Domain.BO.Cleanable;
-using Brarovo.Card.Domain.BO.DB.Card;
 using Brarovo.Card.Domain.Reporting.CardUsageCounts;
 using Brarovo.Card.Hibernate;
 using Brarovo.Card.Hibernate.Properties;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Brarovo.Card.Domain.BO.Cleanable;
 using Brarovo.Card.Domain.Reporting.CardUsage;
 using Brarovo.Card.Hibernate;
 

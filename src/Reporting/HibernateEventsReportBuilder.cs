@@ -5,8 +5,6 @@ using NHibernate;
 using NHibernate.Criterion;
 using Brarovo.Card.Domain.BO;
 using Brarovo.Card.Domain.BO.DB;
-using Brarovo.Card.Domain.BO.DB.Account;
-using Brarovo.Card.Domain.BO.DB.Card;
 using Brarovo.Card.Domain.BO.Events;
 using Brarovo.Card.Domain.Exceptions;
 using Brarovo.Card.Domain.Reporting.Events;

@@ -1,9 +1,7 @@
 using NHibernate;
 using NHibernate.Criterion;
-using Brarovo.Card.Domain.BO.Cleanable;
 using System;
 using Brarovo.Card.Domain.BO.Events;
-using Brarovo.Card.Domain.BO.Request;
 using Brarovo.Card.Domain.Reporting.ExpensesPerPeriod;
 using NHibernate.Type;
 

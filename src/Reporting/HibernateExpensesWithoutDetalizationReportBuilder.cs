@@ -1,13 +1,8 @@
 using NHibernate;
 using NHibernate.Criterion;
-using Brarovo.Card.Domain.BO.Cleanable;
-using Brarovo.Card.Domain.BO.DB.Card;
 using Brarovo.Card.Domain.BO.Events;
-using Brarovo.Card.Domain.BO.Request;
 using Brarovo.Card.Domain.Reporting.ExpensesPerPeriod;
-using Brarovo.Card.Domain.Util;
 using NHibernate.Type;
-using Brarovo.Card.Domain.BO.DB.Service;
 
 namespace Brarovo.Card.Hibernate.Reporting
 {

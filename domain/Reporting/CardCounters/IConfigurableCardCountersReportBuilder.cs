@@ -1,0 +1,6 @@
+namespace Brarovo.Card.Domain.Reporting.CardCounters
+{
+    public interface IConfigurableCardCountersReportBuilder : IReportBuilder<ConfigurableCardCountersReport>
+    {
+    }
+}

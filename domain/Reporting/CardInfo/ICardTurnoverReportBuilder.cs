@@ -1,0 +1,6 @@
+namespace Brarovo.Card.Domain.Reporting.CardInfo
+{
+    public interface ICardTurnoverReportBuilder : IReportBuilder<CardTurnoverReport>
+    {
+    }
+}

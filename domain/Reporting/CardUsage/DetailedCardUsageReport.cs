@@ -1,0 +1,6 @@
+namespace Brarovo.Card.Domain.Reporting.CardUsage
+{
+    public class DetailedCardUsageReport : AbstractCardUsageReport<DetailedCardUsageReportItem>
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Brarovo.Card.Domain.Reporting.CardUsageCounts
+{
+    public interface ICardUsageCountsReportBuilder : IReportBuilder<CardUsageCountsReport>
+    {
+    }
+}

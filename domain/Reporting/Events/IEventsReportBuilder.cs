@@ -1,0 +1,6 @@
+namespace Brarovo.Card.Domain.Reporting.Events
+{
+    public interface IEventsReportBuilder : IReportBuilder<EventsReport>
+    {
+    }
+}

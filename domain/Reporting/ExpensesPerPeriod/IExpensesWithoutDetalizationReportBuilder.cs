@@ -1,0 +1,6 @@
+namespace Brarovo.Card.Domain.Reporting.ExpensesPerPeriod
+{
+    public interface IExpensesWithoutDetalizationReportBuilder : IReportBuilder<ExpensesPerPeriodReport>
+    {
+    }
+}

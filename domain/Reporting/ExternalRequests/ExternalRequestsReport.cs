@@ -1,0 +1,6 @@
+namespace Brarovo.Card.Domain.Reporting.ExternalRequests
+{
+    public class ExternalRequestsReport : BasePeriodReport<ExternalRequestItem>
+    {
+    }
+}

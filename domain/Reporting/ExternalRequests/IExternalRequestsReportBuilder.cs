@@ -1,0 +1,6 @@
+namespace Brarovo.Card.Domain.Reporting.ExternalRequests
+{
+    public interface IExternalRequestsReportBuilder : IReportBuilder<ExternalRequestsReport>
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Brarovo.Card.Domain.Reporting.OrganizationCounters
+{
+    public interface IOrganizationCountersReportBuilder : IReportBuilder<OrganizationCountersReport>
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Brarovo.Card.Domain.Reporting.Visits
+{
+    public interface IVisitsReportBuilder : IReportBuilder<VisitsReport>
+    {
+    }
+}

@@ -1,0 +1,26 @@
+// Stand-in for Microsoft SQL Server running on PostgreSQL: the dialect for the SQL that
+// NHibernate itself generates (DDL from the mappings, criteria, HQL).
+using System.Data;
+using NHibernate;
+using NHibernate.Dialect;
+using NHibernate.Dialect.Function;
+
+namespace Brarovo.Card.Stubs.SqlServer
+{
+    /// <summary>
+    /// PostgreSQL dialect with the SQL Server functions the project's HQL uses.
+    /// </summary>
+    public class SqlServerStandInDialect : PostgreSQL83Dialect
+    {
+        public SqlServerStandInDialect()
+        {
+            RegisterColumnType(DbType.Guid, "uuid");
+            RegisterColumnType(DbType.Boolean, "boolean");
+            RegisterColumnType(DbType.DateTime, "timestamp");
+            RegisterFunction("getdate", new NoArgSQLFunction("getdate", NHibernateUtil.DateTime, true));
+            RegisterFunction("newid", new NoArgSQLFunction("newid", NHibernateUtil.Guid, true));
+            RegisterFunction("datediff", new StandardSQLFunction("datediff", NHibernateUtil.Int32));
+            RegisterFunction("datepart", new StandardSQLFunction("datepart", NHibernateUtil.Int32));
+        }
+    }
+}
