@@ -29,6 +29,8 @@ namespace Brarovo.Card.Tests
                 throw new InvalidOperationException("CARD_DB is not set; start stubs/SqlServer/start-postgres (see README.md).");
             }
             var builder = new NpgsqlConnectionStringBuilder(connectionString);
+            // Each database keeps its own pool; drop the idle connections of the earlier ones.
+            NpgsqlConnection.ClearAllPools();
             builder.Database = string.Format("card_test_{0}_{1}", Environment.ProcessId, ++counter);
             using (var connection = new NpgsqlConnection(connectionString))
             {

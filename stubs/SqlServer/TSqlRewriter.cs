@@ -289,7 +289,9 @@ namespace Brarovo.Card.Stubs.SqlServer
                 int previous = Previous(tokens, i);
                 Token before = Get(tokens, previous);
                 bool afterAs = IsWord(before, "as");
-                if (!afterAs && (!EndsExpression(before) || token.Kind == TokenKind.String && before.Kind == TokenKind.Word && previous == i - 1))
+                // a qualified name (r.Time) is a column, even when its word is a keyword
+                bool qualified = IsPunct(Get(tokens, Previous(tokens, previous)), ".");
+                if (!afterAs && (!EndsExpression(before) && !qualified || token.Kind == TokenKind.String && before.Kind == TokenKind.Word && previous == i - 1))
                 {
                     continue;
                 }
