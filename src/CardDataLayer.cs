@@ -127,6 +127,11 @@ namespace Brarovo.Card.Hibernate
             {
                 connection.Open();
                 DbInitializer.FreshDbCreated = !UpgradesManager.TableExists("DBVersion", connection);
+                if (!DbInitializer.FreshDbCreated)
+                {
+                    // An older DBVersion/ExecutedScripts gets its missing columns (and ids) first.
+                    UpgradesManager.GetDbVersion(connection);
+                }
                 try
                 {
                     foreach (var script in UpgradesManager.GenerateSchemaUpgradeScripts(connection))
