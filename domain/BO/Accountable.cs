@@ -29,11 +29,34 @@ namespace Brarovo.Card.Domain.BO
             base.OnSave();
             foreach (var account in Accounts)
             {
-                account.OnSave();
+                SaveWithOwner(account);
             }
             foreach (var counter in Counters)
             {
-                counter.OnSave();
+                SaveWithOwner(counter);
+            }
+        }
+
+        /// <summary>
+        /// A child saved by its owner's cascade: one already saved is stamped; a new one (and a new
+        /// account's counters) only gets its id, since the cascade inserts it only while it is not
+        /// marked saved, and NHibernate takes the assigned id before the interceptor runs.
+        /// </summary>
+        internal static void SaveWithOwner(BaseEntity child)
+        {
+            if (child.IsSaved())
+            {
+                child.OnSave();
+                return;
+            }
+            child.GenerateIdIfEmpty();
+            var account = child as Account;
+            if (account != null)
+            {
+                foreach (var counter in account.Counters)
+                {
+                    SaveWithOwner(counter);
+                }
             }
         }
     }
@@ -106,7 +129,7 @@ namespace Brarovo.Card.Domain.BO
             base.OnSave();
             foreach (var counter in Counters)
             {
-                counter.OnSave();
+                Accountable.SaveWithOwner(counter);
             }
         }
     }
