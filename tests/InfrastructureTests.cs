@@ -68,6 +68,21 @@ namespace Brarovo.Card.Tests
         }
 
         [Fact]
+        public void NewChildrenInsertedWithTheirOwnerCountAsSavedAndCarryItsRevision()
+        {
+            var layer = CardDb.Create();
+            var type = layer.Repositories.CounterType.Add(new CounterType { Name = "t" });
+            var organization = layer.Repositories.Organization.Add(TestData.WithCounters(new Organization { Name = "o" }, type, type));
+            organization.Name = "o2";
+            layer.Repositories.Organization.Update(organization);
+
+            var stored = layer.Repositories.Organization.GetById(organization.Id);
+            Assert.Equal("o2", stored.Name);
+            Assert.Equal(organization.Revision, stored.Counters.Single().Revision);
+            Assert.Single(stored.Accounts.Single().Counters);
+        }
+
+        [Fact]
         public void InsertChildItemsWritesTheCollectionRowsOfTheOwner()
         {
             var layer = CardDb.Create();

@@ -1,8 +1,10 @@
 using System;
+using NHibernate;
+using NHibernate.Classic;
 
 namespace Brarovo.Card.Domain.BO.DB
 {
-    public abstract class BaseEntity : IEntity
+    public abstract class BaseEntity : IEntity, ILifecycle
     {
         private bool saved;
 
@@ -42,6 +44,30 @@ namespace Brarovo.Card.Domain.BO.DB
         public bool IsSaved()
         {
             return saved;
+        }
+
+        /// <summary>
+        /// NHibernate calls this as it inserts the entity, also for a child its owner's cascade
+        /// inserts, so that child is saved (and stamped) from then on.
+        /// </summary>
+        LifecycleVeto ILifecycle.OnSave(ISession session)
+        {
+            OnSave();
+            return LifecycleVeto.NoVeto;
+        }
+
+        LifecycleVeto ILifecycle.OnUpdate(ISession session)
+        {
+            return LifecycleVeto.NoVeto;
+        }
+
+        LifecycleVeto ILifecycle.OnDelete(ISession session)
+        {
+            return LifecycleVeto.NoVeto;
+        }
+
+        void ILifecycle.OnLoad(ISession session, object id)
+        {
         }
 
         public void SaveOrUpdate()
