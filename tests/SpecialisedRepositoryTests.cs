@@ -222,6 +222,7 @@ namespace Brarovo.Card.Tests
             Add(TestData.WithCounters(new CardAccessor { ExternalId = "c1" }, ct, ct));
             Add(new AccountType { Name = "a1", Template = Add(TestData.WithCounters(new Accessor(), null, ct).Accounts[0]) });
             Add(new AccountType { Name = "a2", Template = Add(TestData.WithCounters(new Accessor(), null, ct2).Accounts[0]) });
+            Add(new AccountType { Name = "a3", Template = Add(new Account { Counters = { new Counter { CounterType = ct }, new Counter { CounterType = ct } } }) });
             Group("g1", TestData.WithCounters(new Accessor(), ct));
             Group("g2", TestData.WithCounters(new Accessor(), null, ct));
             Group("g3", TestData.WithCounters(new Accessor(), ct, ct));
@@ -230,7 +231,7 @@ namespace Brarovo.Card.Tests
 
             Assert.Equal(new[] { "c1" }, types.GetActiveCardsRelated(ct));
             Assert.Equal(new[] { "o1", "o2" }, types.GetActiveOrganizationsRelated(ct).OrderBy(n => n));
-            Assert.Equal(new[] { "a1" }, types.GetActiveAccountTypesRelated(ct));
+            Assert.Equal(new[] { "a1", "a3" }, types.GetActiveAccountTypesRelated(ct).OrderBy(n => n));
             Assert.Equal(new[] { "g1", "g2", "g3" }, types.GetActiveAccessorGroupsRelated(ct).OrderBy(n => n));
             Assert.Equal("ct,ct2", Names(types.GetByNames(new[] { "ct", "ct2", "gone" }).Select(t => t.Name)));
             Assert.Empty(types.GetByNames(new string[0]));

@@ -66,7 +66,7 @@ namespace Brarovo.Card.Hibernate.DAL
                     var thisSetList = AddAccountFilter(critea, counterType.Id, "acc")
                         .Add(HibernateUtil.GetDeletionCriterion("at"))
                         .SetProjection(Projections.Property("at.Name")).List<string>();
-                    res.AddRange(thisSetList);
+                    AddNewElements(res, thisSetList);
                 }, 
                 "Can't get account types by counter type {0}", "Невозможно получить типы счетов по типу свойства {0}.", counterType.Name);
             
