@@ -76,10 +76,6 @@ begin
     if not exists (select 1 from pg_operator where oprname = '<>' and oprleft = 'integer'::regtype and oprright = 'boolean'::regtype) then
         create operator <> (leftarg = integer, rightarg = boolean, function = integer_ne_boolean);
     end if;
-    -- set IsDeleted = 1, values (0): integers assign to boolean columns as in SQL Server (needs a superuser)
-    update pg_cast set castcontext = 'a' where castsource = 'integer'::regtype and casttarget = 'boolean'::regtype;
-exception
-    when insufficient_privilege then null;
 end
 $f$;
 ";
