@@ -38,9 +38,10 @@ namespace Brarovo.Card.Domain.BO
         }
 
         /// <summary>
-        /// A child saved by its owner's cascade: one already saved is stamped; a new one (and a new
-        /// account's counters) only gets its id, since the cascade inserts it only while it is not
-        /// marked saved, and NHibernate takes the assigned id before the interceptor runs.
+        /// A child saved by its owner's cascade: one already saved is stamped; a new one only gets
+        /// its id, since the cascade inserts it only while it is not marked saved, and NHibernate
+        /// takes the assigned id before the interceptor runs. A new child is marked (and its own
+        /// children get their ids) as NHibernate inserts it, through BaseEntity's ILifecycle.OnSave.
         /// </summary>
         internal static void SaveWithOwner(BaseEntity child)
         {
@@ -50,14 +51,6 @@ namespace Brarovo.Card.Domain.BO
                 return;
             }
             child.GenerateIdIfEmpty();
-            var account = child as Account;
-            if (account != null)
-            {
-                foreach (var counter in account.Counters)
-                {
-                    SaveWithOwner(counter);
-                }
-            }
         }
     }
 
