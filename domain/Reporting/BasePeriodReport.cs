@@ -15,5 +15,15 @@ namespace Brarovo.Card.Domain.Reporting
         public DateTime DateTo { get; set; }
 
         public List<TItem> Items { get; set; }
+
+        /// <summary>
+        /// A copy with the same period, settings and filters (shared, not copied) and no items.
+        /// </summary>
+        protected TReport CloneWithoutItems<TReport>() where TReport : BasePeriodReport<TItem>
+        {
+            var copy = (TReport)MemberwiseClone();
+            copy.Items = new List<TItem>();
+            return copy;
+        }
     }
 }

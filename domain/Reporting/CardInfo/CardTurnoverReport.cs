@@ -23,22 +23,11 @@ namespace Brarovo.Card.Domain.Reporting.CardInfo
         public ICollection<Guid> OrganizationsFilter { get; set; }
 
         /// <summary>
-        /// A copy with the same period, groupings and filters and no items.
+        /// A copy with the same period, settings and filters and no items.
         /// </summary>
         public CardTurnoverReport Clone()
         {
-            return new CardTurnoverReport
-            {
-                DateFrom = DateFrom,
-                DateTo = DateTo,
-                GroupByCards = GroupByCards,
-                GroupByOrganizations = GroupByOrganizations,
-                ShowOnlyUsedCards = ShowOnlyUsedCards,
-                IncludeDeletedCards = IncludeDeletedCards,
-                CardTypesFilter = CardTypesFilter,
-                ServicesFilter = ServicesFilter,
-                OrganizationsFilter = OrganizationsFilter
-            };
+            return CloneWithoutItems<CardTurnoverReport>();
         }
     }
 }

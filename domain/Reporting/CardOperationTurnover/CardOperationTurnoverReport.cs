@@ -30,18 +30,7 @@ namespace Brarovo.Card.Domain.Reporting.CardOperationTurnover
         /// </summary>
         public CardOperationTurnoverReport Clone()
         {
-            return new CardOperationTurnoverReport
-            {
-                DateFrom = DateFrom,
-                DateTo = DateTo,
-                IncludeDeletedCards = IncludeDeletedCards,
-                SkipBalanceBeforeOperation = SkipBalanceBeforeOperation,
-                CalculateInitialBalances = CalculateInitialBalances,
-                CardTypesFilter = CardTypesFilter,
-                CardsFilter = CardsFilter,
-                ServicesFilter = ServicesFilter,
-                OrganizationsFilter = OrganizationsFilter
-            };
+            return CloneWithoutItems<CardOperationTurnoverReport>();
         }
     }
 }
