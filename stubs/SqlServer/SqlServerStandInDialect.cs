@@ -1,6 +1,5 @@
 // Stand-in for Microsoft SQL Server running on PostgreSQL: the dialect for the SQL that
 // NHibernate itself generates (DDL from the mappings, criteria, HQL).
-using System.Data;
 using NHibernate;
 using NHibernate.Dialect;
 using NHibernate.Dialect.Function;
@@ -14,9 +13,6 @@ namespace Brarovo.Card.Stubs.SqlServer
     {
         public SqlServerStandInDialect()
         {
-            RegisterColumnType(DbType.Guid, "uuid");
-            RegisterColumnType(DbType.Boolean, "boolean");
-            RegisterColumnType(DbType.DateTime, "timestamp");
             RegisterFunction("getdate", new NoArgSQLFunction("getdate", NHibernateUtil.DateTime, true));
             RegisterFunction("newid", new NoArgSQLFunction("newid", NHibernateUtil.Guid, true));
             RegisterFunction("datediff", new StandardSQLFunction("datediff", NHibernateUtil.Int32));
