@@ -5,6 +5,7 @@ using NHibernate;
 using NHibernate.Cfg;
 using Brarovo.Card.Domain.BO;
 using Brarovo.Card.Domain.DAL;
+using Brarovo.Card.Domain.Reporting.OperationsList;
 using Brarovo.Card.Hibernate.DAL;
 using Brarovo.Card.Hibernate.PeriodicalTasks;
 using Brarovo.Card.Hibernate.Reporting;
@@ -115,7 +116,7 @@ namespace Brarovo.Card.Hibernate
         public HibernateExpensesWithoutDetalizationReportBuilder ExpensesWithoutDetalizationReportBuilder { get; private set; }
         public HibernateEventsReportBuilder EventsReportBuilder { get; private set; }
         public HibernateExternalRequestsReportBuilder ExternalRequestsReportBuilder { get; private set; }
-        internal HibernateOperationsListReportBuilder OperationsListReportBuilder { get; private set; }
+        public IOperationsListReportBuilder OperationsListReportBuilder { get; private set; }
 
         /// <summary>
         /// Creates the schema on an empty database, or adds what an older one lacks, and makes sure
