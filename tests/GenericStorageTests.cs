@@ -92,6 +92,17 @@ namespace Brarovo.Card.Tests
             Assert.Equal(6, Types.GetAllByIds(ids, true).Count);
             Assert.Equal(new[] { "t1", "t3" },
                 Types.GetAllByPropertiesList("Name", new[] { "t1", "t3", "deleted" }).Select(t => t.Name).OrderBy(n => n));
+
+            // joined to a transaction, the session it clears keeps the caller's pending insert and change
+            var added = new ServiceType { Name = "added" };
+            layer.SessionManager.RunTransacted(session =>
+            {
+                session.Get<ServiceType>(ids[0]).Name = "changed";
+                Types.Add(added);
+                layer.Repositories.Organization.GetAllByIds(new[] { Guid.NewGuid() });
+            });
+            Assert.Equal("changed", Types.GetById(ids[0]).Name);
+            Assert.NotNull(Types.TryGetById(added.Id));
         }
 
         [Fact]

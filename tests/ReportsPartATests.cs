@@ -77,6 +77,13 @@ namespace Brarovo.Card.Tests
             var text = report.Items[1].CounterInfoByCounterType[note.Id].Single();
             Assert.True(text.IsTextValue);
             Assert.Equal("VIP", text.TextValue);
+
+            // counters of a deleted counter type are left out with their type
+            visits.IsDeleted = true;
+            layer.Repositories.CounterType.Update(visits);
+            var again = new ConfigurableCardCountersReport();
+            layer.ConfigurableCardCountersReportBuilder.FillReport(again);
+            Assert.Equal(new[] { "001", "002" }, again.Items.Select(i => i.Number));
         }
 
         [Fact]

@@ -267,6 +267,10 @@ namespace Brarovo.Card.Tests
                          new object[] { last.Id, last.CardName, last.OrganizationName, last.InstanceName, last.Comment, last.EventTypeCode });
             Assert.Equal(new[] { e3.Id, e1.Id }, Events(1, 5, "Login").Select(e => e.Id));
             Assert.Null(Events(1, 5, "Error")[0].OrganizationName);
+
+            // an event whose card has no row any more is listed without a card name
+            events.Add(new Event { Date = T(3, 5), EventTypeCode = "Error", Card = Guid.NewGuid() });
+            Assert.Null(Events(1, 1).Single().CardName);
         }
 
         [Fact]

@@ -256,7 +256,10 @@ namespace Brarovo.Card.Hibernate.DAL
 
                     result.UnionWith(list);
                     // Clearing the session after each block keeps the first-level cache from
-                    // growing across blocks. Entities already returned become detached.
+                    // growing across blocks. It is flushed first, so the caller's pending changes in
+                    // the joined transaction are written, not dropped. Entities already returned
+                    // become detached.
+                    session.Flush();
                     session.Clear();
                 };
 

@@ -80,7 +80,7 @@ namespace Brarovo.Card.Hibernate.Reporting
         }
 
         /// <summary>
-        /// Returns null for a missing id; throws if an id has no entry in dict.
+        /// Returns null for a missing id, and for an id with no row behind it: events keep plain ids.
         /// </summary>
         protected virtual string GetName(Guid? id, IDictionary<Guid, string> dict)
         {
@@ -88,7 +88,7 @@ namespace Brarovo.Card.Hibernate.Reporting
             {
                 return null;
             }
-            return dict[id.Value];
+            return HibernateUtil.GetName(id, dict);
         }
 
         /// <summary>
