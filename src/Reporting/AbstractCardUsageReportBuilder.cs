@@ -1,45 +1,80 @@
+using System;
+using System.Collections;
 using System.Collections.Generic;
 
 using NHibernate;
-using NHibernate.Transform;
 
+using Brarovo.Card.Domain.BO;
 using Brarovo.Card.Domain.Reporting.CardUsage;
 using Brarovo.Card.Hibernate.Properties;
 
 namespace Brarovo.Card.Hibernate.Reporting
 {
-    public abstract partial class AbstractCardUsageReportBuilder<T,TItem>
+    public abstract partial class AbstractCardUsageReportBuilder<T,TItem> : BaseHibernateReportBuilder where T : AbstractCardUsageReport<TItem> where TItem : AbstractCardUsageItem
     {
         /// <summary>
-        /// Key of the item a row belongs to; subclasses define which columns make it equal.
+        /// Subclasses turn raw query rows into items keyed by ItemKey, so rows sharing a key merge
+        /// into one item.
         /// </summary>
-        protected abstract class ItemKey
+        protected abstract void processResult( IList result, IDictionary<ItemKey, TItem> items );
+        protected abstract string GetAdditionalSelect();
+        protected abstract string GetAdditionalGrouping();
+
+        protected const string CardExternalIdParam = "CardExternalId";
+        protected const string CardNumber = "CardNumber";
+        protected const string ActivityParam = "Activity";
+        protected const string GroupIdParam = "GroupId";        
+        protected const string GroupNameParam = "GroupName";
+        protected const string ServiceNameParam = "ServiceName";
+        protected const string CounteragentNameParam = "CounteragentName";
+        protected const string IsCardDeletedParam = "IsCardDeleted";
+        protected const string CardIdParam = "CardId";
+        protected const string ServiceIdParam = "ServiceId";
+        protected const string CounteragentIdParam = "CounteragentId";
+        protected const string ValueParam = "Value";
+
+        public virtual void FillReport( T report )
         {
+            Action<ISession> action = session => FillReport( report, session );
+            ExecuteReport( action );
         }
 
         /// <summary>
-        /// Runs GenericCardUsageQuery over the report's period and filters, with the subclass's extra
-        /// select and grouping, and adds one item per key. Format slots: 0 filter, 1 extra select, 2
-        /// extra grouping; positional parameters 0 and 1 are the period bounds.
+        /// Copies card, group, service and counteragent identity from a row; a missing id column
+        /// value becomes Guid.Empty rather than null.
         /// </summary>
-        private void FillReport( T report, ISession session )
+        protected TItem FillItem( TItem item, IDictionary row )
         {
-            var filter = HibernateUtil.And( false,
-                report.IncludeDeletedCards ? "" : HibernateUtil.GetDeletionStringFilter( "card", false ),
-                HibernateUtil.GetFilter( report.CardTypesFilter, "ag.Id" ),
-                HibernateUtil.GetFilter( report.ServicesFilter, "s.Id" ),
-                HibernateUtil.GetFilter( report.OrganizationsFilter, "ca.Id" ) );
-            var result = session.CreateSQLQuery( string.Format( Resources.GenericCardUsageQuery, filter, GetAdditionalSelect(), GetAdditionalGrouping() ) )
-                .SetDateTime( 0, report.DateFrom )
-                .SetDateTime( 1, report.DateTo )
-                .SetResultTransformer( new AliasToEntityMapResultTransformer() )
-                .List();
-            var items = new Dictionary<ItemKey, TItem>();
-            processResult( result, items );
-            foreach ( var item in items.Values )
-            {
-                report.Items.Add( item );
-            }
+            item.CardId = GetGuid( row, CardIdParam );
+            item.CardExternalId = HibernateUtil.GetRowItem<string>( row, CardExternalIdParam );
+            item.CardNumber = HibernateUtil.GetRowItem<string>( row, CardNumber );
+            // Direct cast: the Activity value must be present and convertible to ActivityStatus,
+            // or this throws.
+            item.CardActivityStatus = (ActivityStatus)row[ActivityParam];
+            item.CardGroupId = GetGuid( row, GroupIdParam );
+            item.CardGroupName = HibernateUtil.GetRowItem<string>( row, GroupNameParam );
+            item.ServiceId = GetGuid( row, ServiceIdParam );
+            item.ServiceName = HibernateUtil.GetRowItem<string>( row, ServiceNameParam );
+            item.CounteragentId = GetGuid( row, CounteragentIdParam );
+            item.CounteragentName = HibernateUtil.GetRowItem<string>( row, CounteragentNameParam );
+            item.IsCardDeleted = HibernateUtil.GetBool( row, IsCardDeletedParam );
+            return item;
+        }
+
+        protected void UpdateValue( TItem item, IDictionary row )
+        {
+            // Adds rather than assigns, so several rows for the same item accumulate into one
+            // total.
+            item.TotalValue += HibernateUtil.GetDecimal( row, ValueParam );
+        }
+
+        /// <summary>
+        /// A null column value maps to Guid.Empty; a non-null value that is not a Guid throws on
+        /// the cast.
+        /// </summary>
+        protected static System.Guid GetGuid( IDictionary row, string code )
+        {
+            return (System.Guid) ( row[code] ?? System.Guid.Empty );
         }
     }
 }
