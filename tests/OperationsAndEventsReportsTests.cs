@@ -26,7 +26,7 @@ namespace Brarovo.Card.Tests
     /// controller now: n1 1001→Shop 10 (pay), n2 1001→1002 3 (move), n3 2001→Shop 4 (fee).
     /// 1001, 1002, 1004 are Gold, 2001 Silver; 1001 belongs to Ann of the Bank.
     /// </summary>
-    public class ReportsPartBTests : IClassFixture<ReportsPartBTests.Seeded>
+    public class OperationsAndEventsReportsTests : IClassFixture<OperationsAndEventsReportsTests.Seeded>
     {
         private static readonly DateTime March = new DateTime(2024, 3, 1);
         private static readonly DateTime April = new DateTime(2024, 4, 1);
@@ -34,7 +34,7 @@ namespace Brarovo.Card.Tests
         private readonly Seeded d;
         private readonly CardDataLayer layer;
 
-        public ReportsPartBTests(Seeded seeded)
+        public OperationsAndEventsReportsTests(Seeded seeded)
         {
             d = seeded;
             layer = seeded.Layer;

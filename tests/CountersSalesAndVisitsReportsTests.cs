@@ -19,7 +19,7 @@ namespace Brarovo.Card.Tests
     /// Card counters, configurable card counters, organization counters, card usage counts, sold
     /// cards and visits reports, each on its own new database.
     /// </summary>
-    public class ReportsPartATests
+    public class CountersSalesAndVisitsReportsTests
     {
         private static readonly DateTime Created = new DateTime(2024, 1, 10, 9, 0, 0);
 
