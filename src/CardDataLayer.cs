@@ -21,7 +21,7 @@ namespace Brarovo.Card.Hibernate
 {
     /// <summary>
     /// Builds the whole data layer from a connection string, as the product's Spring container
-    /// configuration wired it. Collaborators that the first-commit classes take only through
+    /// configuration wired it. Collaborators that the classes take only through
     /// non-public members are set the way the container set them.
     /// </summary>
     public class CardDataLayer

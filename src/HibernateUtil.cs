@@ -33,9 +33,8 @@ namespace Brarovo.Card.Hibernate
             sb.Append("(");
 
             bool isFirst = true;
-            foreach (var p in parameters)
+            foreach (var parameter in parameters)
             {
-                var parameter = p;
                 if (!isFirst)
                 {
                     sb.Append(",");
@@ -103,7 +102,7 @@ namespace Brarovo.Card.Hibernate
         {
             string prop = GetProperty(alias, property);
             var eq = Restrictions.Eq(prop, flag);
-            return flag ? (ICriterion)eq : Restrictions.Or(Restrictions.IsNull(prop), eq);
+            return flag ? eq : Restrictions.Or(Restrictions.IsNull(prop), eq);
         }
 
         /// <summary>
@@ -231,11 +230,11 @@ namespace Brarovo.Card.Hibernate
                                     .List();
                                 foreach (IDictionary map in objs)
                                 {
-                                    var costCenterId = (Guid)map["Id"];
+                                    var id = (Guid)map["Id"];
                                     var name = (string)map[nameProperty];
-                                    if (!result.ContainsKey(costCenterId))
+                                    if (!result.ContainsKey(id))
                                     {
-                                        result.Add(costCenterId, name);
+                                        result.Add(id, name);
                                     }
                                 }
                             });
@@ -352,7 +351,7 @@ namespace Brarovo.Card.Hibernate
         public static decimal GetDecimal(IDictionary row, string alias)
         {
             var res = (decimal?)row[alias];
-            return (decimal)(res.HasValue ? res.Value : 0);
+            return res.HasValue ? res.Value : 0;
         }
 
         public static int GetInt(IDictionary row, string alias)
@@ -493,15 +492,15 @@ namespace Brarovo.Card.Hibernate
         /// </summary>
         public static void InsertChildItems(this IStatelessSession session, Type ownerType, Guid ownerId, string collectionFieldName, IList childItems)
         {
-            var old = session.GetSessionImplementation();
-            var factory = old.Factory;
+            var sessionImplementor = session.GetSessionImplementation();
+            var factory = sessionImplementor.Factory;
             string qualifiedName = NHibernate.Util.StringHelper.Qualify(ownerType.FullName, collectionFieldName);
             var collectionPersister = factory.GetCollectionPersister(qualifiedName);
 
-            var coll = new StatatelessPersistentListForInsert(old, childItems);
+            var coll = new StatatelessPersistentListForInsert(sessionImplementor, childItems);
             // Writes only the collection rows for ownerId through the stateless session's
             // implementor. No parent entity is loaded or updated.
-            collectionPersister.InsertRows(coll, ownerId, old);
+            collectionPersister.InsertRows(coll, ownerId, sessionImplementor);
         }
 
         /// <summary>

@@ -65,7 +65,7 @@ and (cl.IsDeleted <> 1 or cl.IsDeleted is null)
             {
                 // The constructor receives only the name. Id, email and code are set from the row:
                 // column 0 id, 1 name, 2 email, 3 code, in the order of the select list.
-                var client = new Client(0, HibernateUtil.GetRowItem<String>(row, 1), null)
+                var client = new Client(LegalPosition.Individual, HibernateUtil.GetRowItem<String>(row, 1), null)
                 {
                     Id = HibernateUtil.GetGuid(row, 0),
                     EMail = HibernateUtil.GetRowItem<string>(row, 2),
@@ -88,11 +88,11 @@ and (cl.IsDeleted <> 1 or cl.IsDeleted is null)
             
             RunSafeTransacted(session =>
             {
-                var IList = session.CreateCriteria(typeof (Client))
+                var codes = session.CreateCriteria(typeof (Client))
                     .Add(GetDeletionCriterion())
                     .SetProjection(Projections.Property("Code")).List<string>();
-                 if(IList != null)
-                res = new HashSet<string>(IList);
+                 if(codes != null)
+                res = new HashSet<string>(codes);
             }, "Cannot get clients codes");
             return res ?? new HashSet<string>();
         }

@@ -67,8 +67,7 @@ namespace Brarovo.Card.Hibernate.DAL
 				PropagationBehavior = TransactionPropagation.RequiresNew
 			};
 
-			var res = CallTransacted(customTransactionTemplate, func);
-			return res;
+			return CallTransacted(customTransactionTemplate, func);
 		}
 
 		public virtual void ExecuteNativeUpdate(string query, params object[] parameters)

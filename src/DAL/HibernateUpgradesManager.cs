@@ -47,9 +47,7 @@ namespace Brarovo.Card.Hibernate.DAL
 
 		public override List<string> GenerateSchemaUpgradeScripts(IDbConnection connection)
 		{
-			List<string> scripts = GenerateUpdateScript(GetDialect(), connection);
-
-			return scripts;
+			return GenerateUpdateScript(GetDialect(), connection);
 		}
 
 		public override IDbConnection GetConnection()
@@ -66,7 +64,7 @@ namespace Brarovo.Card.Hibernate.DAL
 			if (!(connection is DbConnection))
 				throw new ArgumentException("Connection should be instance of DbConnection");
 
-			DatabaseMetadata databaseMetadata = new DatabaseMetadata((DbConnection)(DbConnection)connection, GetDialect(), true);
+			DatabaseMetadata databaseMetadata = new DatabaseMetadata((DbConnection)connection, GetDialect(), true);
 			ITableMetadata tableMetadata = databaseMetadata.GetTableMetadata(tableName, null, null, false);
 
 			return tableMetadata != null;
@@ -83,7 +81,7 @@ namespace Brarovo.Card.Hibernate.DAL
 			if (!(connection is DbConnection))
 				throw new ArgumentException("Connection should be instance of DbConnection");
 
-			DatabaseMetadata databaseMetadata = new DatabaseMetadata((DbConnection)(DbConnection)connection, GetDialect(), true);
+			DatabaseMetadata databaseMetadata = new DatabaseMetadata((DbConnection)connection, GetDialect(), true);
 			ITableMetadata tableMetadata = databaseMetadata.GetTableMetadata(tableName, null, null, false);
 
 			if (tableMetadata == null)
@@ -228,7 +226,7 @@ namespace Brarovo.Card.Hibernate.DAL
 			// A freshly created database, or a null connection, gets the full creation script
 			// instead of a diff against the live metadata.
 			var schemaInfo = connection != null && !DbInitializer.FreshDbCreated
-								? new DatabaseMetadata((DbConnection)(DbConnection)connection, dialect, true)
+								? new DatabaseMetadata((DbConnection)connection, dialect, true)
 								: null;
 
 			string[] updateScripts = schemaInfo == null

@@ -239,12 +239,12 @@ namespace Brarovo.Card.Hibernate.DAL
 
             var result = new HashSet<T>();
 
-            Action<ISession, IEnumerable<Guid>> actionForIdsBlock = (session, idsArray) =>
+            Action<ISession, IEnumerable<Guid>> actionForIdsBlock = (session, idsBlock) =>
                 {
                     // The alias "this_" is the alias NHibernate gives the root entity in Criteria
                     // SQL. The raw filter depends on it.
-                    var ff = HibernateUtil.GetFilter(idsArray, "this_.Id");
-                    var criterion = new SQLCriterion(new NHibernate.SqlCommand.SqlString(ff), Enumerable.Empty<object>().ToArray(), Enumerable.Empty<NHibernate.Type.IType>().ToArray());
+                    var idFilter = HibernateUtil.GetFilter(idsBlock, "this_.Id");
+                    var criterion = new SQLCriterion(new NHibernate.SqlCommand.SqlString(idFilter), Enumerable.Empty<object>().ToArray(), Enumerable.Empty<NHibernate.Type.IType>().ToArray());
                     var query = session.CreateCriteria(typeof(T))
                          .Add(criterion)
                          .SetResultTransformer(new NHibernate.Transform.DistinctRootEntityResultTransformer());
@@ -263,7 +263,7 @@ namespace Brarovo.Card.Hibernate.DAL
                     session.Clear();
                 };
 
-            RunSafeTransactedForIdsBlock(ids, actionForIdsBlock, "Can't get entities of type {0} by ids.", "Невозможно получить объекты {0} по идентификаторам.", (object)typeof(T));
+            RunSafeTransactedForIdsBlock(ids, actionForIdsBlock, "Can't get entities of type {0} by ids.", "Невозможно получить объекты {0} по идентификаторам.", typeof(T));
 
             return result;
         }
@@ -413,8 +413,7 @@ namespace Brarovo.Card.Hibernate.DAL
 
             // The casts assume the Id column maps to Guid and the Revision column to long.
             // Duplicate ids would make ToDictionary throw.
-            var result = rows.ToDictionary(row => (Guid)row[0], row => (long)row[1]);
-            return result;
+            return rows.ToDictionary(row => (Guid)row[0], row => (long)row[1]);
         }
 
         /// <summary>
@@ -568,11 +567,11 @@ namespace Brarovo.Card.Hibernate.DAL
             Log.DebugFormat("Existing ids requested for type {0}.", typeof(T));
             var result = new List<Guid>();
 
-            Action<ISession, IEnumerable<Guid>> actionForIdsBlock = (session, idsArray) =>
+            Action<ISession, IEnumerable<Guid>> actionForIdsBlock = (session, idsBlock) =>
             {
                 var criteria = session
                     .CreateCriteria(typeof(T))
-                    .Add(Restrictions.In("Id", idsArray.ToArray()))
+                    .Add(Restrictions.In("Id", idsBlock.ToArray()))
                     .SetProjection(Projections.ProjectionList().Add(Projections.Property("Id")));
             
                 result.AddRange(criteria.List<Guid>());

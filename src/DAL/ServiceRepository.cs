@@ -113,13 +113,13 @@ namespace Brarovo.Card.Hibernate.DAL
 	            // accountable type, so the same query text serves both cards and organizations.
 	            var query = session.CreateQuery(string.Format(Resources.SelectAccountablesByAccountableCountersServices, "ExternalId", "CardAccessor"))
 	                .SetGuid("Service", service.Id);
-	            IList<string> cardsTransaction = query.List<string>();
-                AddNewElements(result, cardsTransaction);
+	            IList<string> cardExternalIds = query.List<string>();
+                AddNewElements(result, cardExternalIds);
 	            
 	            query = session.CreateQuery(string.Format(Resources.SelectAccountablesByAccountCountersServices, "ExternalId", "CardAccessor"))
 	               .SetGuid("Service", service.Id);
-	                cardsTransaction = query.List<string>();
-	                AddNewElements(result, cardsTransaction);
+	                cardExternalIds = query.List<string>();
+	                AddNewElements(result, cardExternalIds);
 
 	        }, "Can't get cards for services {0}", "Невозможно получить карты для операции {0}.", service);
 
@@ -136,13 +136,13 @@ namespace Brarovo.Card.Hibernate.DAL
 	        {
 	            var query = session.CreateQuery(string.Format(Resources.SelectAccountablesByAccountableCountersServices, "Name", "Organization"))
 	                .SetGuid("Service", service.Id);
-	            IList<string> cardsTransaction = query.List<string>();
-	            AddNewElements(result, cardsTransaction);
+	            IList<string> organizationNames = query.List<string>();
+	            AddNewElements(result, organizationNames);
 
 	            query = session.CreateQuery(string.Format(Resources.SelectAccountablesByAccountCountersServices, "Name", "Organization"))
 	               .SetGuid("Service", service.Id);
-	            cardsTransaction = query.List<string>();
-	            AddNewElements(result, cardsTransaction);
+	            organizationNames = query.List<string>();
+	            AddNewElements(result, organizationNames);
 
 	        }, "Can't get organizations for services {0}", "Невозможно получить организации для операции {0}.", service);
 
@@ -178,13 +178,13 @@ namespace Brarovo.Card.Hibernate.DAL
             {
                 var query = session.CreateQuery(Resources.SelectAccessorGroupsByAccountableCountersServices)
                     .SetGuid("Service", service.Id);
-                IList<string> cardsTransaction = query.List<string>();
-                AddNewElements(result, cardsTransaction);
+                IList<string> groupNames = query.List<string>();
+                AddNewElements(result, groupNames);
 
                 query = session.CreateQuery(Resources.SelectAccessorGroupsByAccountCountersServices)
                    .SetGuid("Service", service.Id);
-                cardsTransaction = query.List<string>();
-                AddNewElements(result, cardsTransaction);
+                groupNames = query.List<string>();
+                AddNewElements(result, groupNames);
 
             }, "Can't get organizations for services {0}", "Невозможно получить типы карт для операции {0}.", service);
 
