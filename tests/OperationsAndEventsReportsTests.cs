@@ -31,12 +31,12 @@ namespace Brarovo.Card.Tests
         private static readonly DateTime March = new DateTime(2024, 3, 1);
         private static readonly DateTime April = new DateTime(2024, 4, 1);
 
-        private readonly Seeded d;
+        private readonly Seeded seed;
         private readonly CardDataLayer layer;
 
         public OperationsAndEventsReportsTests(Seeded seeded)
         {
-            d = seeded;
+            seed = seeded;
             layer = seeded.Layer;
         }
 
@@ -140,9 +140,9 @@ namespace Brarovo.Card.Tests
         public void CardTurnoverByOrganizationsKeepsDeletedCardsAndFiltersByCardTypesServicesAndOrganizations()
         {
             Assert.Equal("GoldBank 100/75/0; GoldShop -30/0/30; SilverBank 50/0/0", Rows(Turnover(false)));
-            Assert.Equal("SilverBank 50/0/0", Rows(Turnover(false, r => r.CardTypesFilter = new[] { d.Silver.Id })));
-            Assert.Equal("GoldShop -30/0/30", Rows(Turnover(false, r => r.ServicesFilter = new[] { d.Pay.Id })));
-            Assert.Equal("GoldBank 100/75/0; SilverBank 50/0/0", Rows(Turnover(false, r => r.OrganizationsFilter = new[] { d.Bank.Id })));
+            Assert.Equal("SilverBank 50/0/0", Rows(Turnover(false, r => r.CardTypesFilter = new[] { seed.Silver.Id })));
+            Assert.Equal("GoldShop -30/0/30", Rows(Turnover(false, r => r.ServicesFilter = new[] { seed.Pay.Id })));
+            Assert.Equal("GoldBank 100/75/0; SilverBank 50/0/0", Rows(Turnover(false, r => r.OrganizationsFilter = new[] { seed.Bank.Id })));
         }
 
         private string Operations(Action<CardOperationTurnoverReport> setup = null)
@@ -163,10 +163,10 @@ namespace Brarovo.Card.Tests
         {
             Assert.Equal("1001 topup Bank 01.03 5 before 70; 1001 pay Shop 05.03 -20 before 75; 1002 topup Bank 10.03 70 before 0", Operations());
             // Filters apply after the balances: the Bank top-up still moves the balance of the Shop payment.
-            Assert.Equal("1001 pay Shop 05.03 -20 before 75", Operations(r => r.OrganizationsFilter = new[] { d.Shop.Id }));
-            Assert.Equal("1001 topup Bank 01.03 5 before 70; 1002 topup Bank 10.03 70 before 0", Operations(r => r.ServicesFilter = new[] { d.Topup.Id }));
+            Assert.Equal("1001 pay Shop 05.03 -20 before 75", Operations(r => r.OrganizationsFilter = new[] { seed.Shop.Id }));
+            Assert.Equal("1001 topup Bank 01.03 5 before 70; 1002 topup Bank 10.03 70 before 0", Operations(r => r.ServicesFilter = new[] { seed.Topup.Id }));
             Assert.Equal("1001 pay Shop 05.03 -20 before 0",
-                         Operations(r => { r.OrganizationsFilter = new[] { d.Shop.Id }; r.SkipBalanceBeforeOperation = true; }));
+                         Operations(r => { r.OrganizationsFilter = new[] { seed.Shop.Id }; r.SkipBalanceBeforeOperation = true; }));
         }
 
         private string Usage(Action<CardUsageReport> setup = null)
@@ -189,9 +189,9 @@ namespace Brarovo.Card.Tests
             Assert.Equal("Gold 1001 move 1002 3 x1; Gold 1001 pay Shop 30 x2; Silver 2001 fee Shop 4 x1", Usage());
             Assert.Equal("Gold 1001 move 1002 3 x1; Gold 1001 pay Shop 30 x2; Gold 1004 pay Shop 10 x1 deleted; Silver 2001 fee Shop 4 x1",
                          Usage(r => r.IncludeDeletedCards = true));
-            Assert.Equal("Silver 2001 fee Shop 4 x1", Usage(r => r.CardTypesFilter = new[] { d.Silver.Id }));
-            Assert.Equal("Gold 1001 move 1002 3 x1", Usage(r => r.ServicesFilter = new[] { d.Move.Id }));
-            Assert.Equal("Gold 1001 pay Shop 30 x2; Silver 2001 fee Shop 4 x1", Usage(r => r.OrganizationsFilter = new[] { d.Shop.Id }));
+            Assert.Equal("Silver 2001 fee Shop 4 x1", Usage(r => r.CardTypesFilter = new[] { seed.Silver.Id }));
+            Assert.Equal("Gold 1001 move 1002 3 x1", Usage(r => r.ServicesFilter = new[] { seed.Move.Id }));
+            Assert.Equal("Gold 1001 pay Shop 30 x2; Silver 2001 fee Shop 4 x1", Usage(r => r.OrganizationsFilter = new[] { seed.Shop.Id }));
         }
 
         [Fact]
@@ -201,13 +201,13 @@ namespace Brarovo.Card.Tests
             layer.DetailedCardUsageReportBuilder.FillReport(report);
 
             var items = report.Items.ToDictionary(i => i.RequestId);
-            Assert.Equal(new[] { d.O5.Id, d.N1.Id, d.N2.Id, d.N3.Id }.OrderBy(g => g), items.Keys.OrderBy(g => g));
-            var first = items[d.O5.Id];
-            Assert.Equal(new object[] { "1001", d.C1.Id, "pay", d.Shop.Id, "Shop", 20m, T(3, 5), d.ClientRequest, ActivityStatus.Active, d.Gold.Id },
+            Assert.Equal(new[] { seed.O5.Id, seed.N1.Id, seed.N2.Id, seed.N3.Id }.OrderBy(g => g), items.Keys.OrderBy(g => g));
+            var first = items[seed.O5.Id];
+            Assert.Equal(new object[] { "1001", seed.C1.Id, "pay", seed.Shop.Id, "Shop", 20m, T(3, 5), seed.ClientRequest, ActivityStatus.Active, seed.Gold.Id },
                          new object[] { first.CardNumber, first.CardId, first.ServiceName, first.CounteragentId, first.CounteragentName,
                                         first.TotalValue, first.Time, first.ClientRequestId, first.CardActivityStatus, first.CardGroupId });
-            Assert.Equal(d.C2.Id, items[d.N2.Id].CounteragentId);
-            Assert.Equal(Guid.Empty, items[d.N2.Id].ClientRequestId);
+            Assert.Equal(seed.C2.Id, items[seed.N2.Id].CounteragentId);
+            Assert.Equal(Guid.Empty, items[seed.N2.Id].ClientRequestId);
         }
 
         private static string Expenses(IReportBuilder<ExpensesPerPeriodReport> builder, DateTime from, Action<ExpensesPerPeriodReport> setup = null)
@@ -229,7 +229,7 @@ namespace Brarovo.Card.Tests
         {
             Assert.Equal("1001 25 [01.03=5 05.03=20]; 1002 70 [10.03=70] | 95", Expenses(layer.ExpensesPerDayReportBuilder, March));
             Assert.Equal("1001 20 [05.03=20]; 1004 10 [11.03=10] | 30",
-                         Expenses(layer.ExpensesPerDayReportBuilder, March, r => { r.ServicesFilter = new[] { d.Pay.Id }; r.IncludeDeletedCards = true; }));
+                         Expenses(layer.ExpensesPerDayReportBuilder, March, r => { r.ServicesFilter = new[] { seed.Pay.Id }; r.IncludeDeletedCards = true; }));
         }
 
         [Fact]
@@ -239,7 +239,7 @@ namespace Brarovo.Card.Tests
             Assert.Equal("1001 25 [01.03=25]; 1002 70 [01.03=70] | 95", Expenses(layer.ExpensesWithoutDetalizationReportBuilder, March));
 
             // Organization of the card's owner: only 1001 belongs to the Bank.
-            var report = new ExpensesPerPeriodReport { DateFrom = March, DateTo = April, OrganizationsFilter = new[] { d.Bank.Id } };
+            var report = new ExpensesPerPeriodReport { DateFrom = March, DateTo = April, OrganizationsFilter = new[] { seed.Bank.Id } };
             layer.ExpensesWithoutDetalizationReportBuilder.FillReport(report);
             var item = Assert.Single(report.Items);
             Assert.Equal(new object[] { "1001", "Ann", "Bank", 25m }, new object[] { item.CardNumber, item.CardOwnerName, item.OrganizationName, item.Total });
@@ -256,9 +256,9 @@ namespace Brarovo.Card.Tests
         public void EventsGivesOnePageNewestFirstFilteredByCodesWithNames()
         {
             var events = layer.Repositories.GetRepository<Event>();
-            var e1 = events.Add(new Event { Date = T(3, 2), EventTypeCode = "Login", Card = d.C1.Id, Organization = d.Shop.Id, InstanceId = d.Server.Id, Comment = "hi" });
-            var e2 = events.Add(new Event { Date = T(3, 3), EventTypeCode = "Error", Card = d.C2.Id });
-            var e3 = events.Add(new Event { Date = T(3, 4), EventTypeCode = "Login", Organization = d.Bank.Id });
+            var e1 = events.Add(new Event { Date = T(3, 2), EventTypeCode = "Login", Card = seed.C1.Id, Organization = seed.Shop.Id, InstanceId = seed.Server.Id, Comment = "hi" });
+            var e2 = events.Add(new Event { Date = T(3, 3), EventTypeCode = "Error", Card = seed.C2.Id });
+            var e3 = events.Add(new Event { Date = T(3, 4), EventTypeCode = "Login", Organization = seed.Bank.Id });
             events.Add(new Event { Date = T(5, 1), EventTypeCode = "Login" });
 
             Assert.Equal(new[] { e3.Id, e2.Id }, Events(1, 2).Select(e => e.Id));
@@ -288,12 +288,12 @@ namespace Brarovo.Card.Tests
                 requests.Add(new ExternalServiceRequest
                 {
                     ServiceRequestId = Guid.NewGuid(), ProcessingTime = time, Status = status, SourceId = source.Id, DestinationId = destination.Id,
-                    ServiceId = service.Id, ExternalServerId = d.Server.Id, ServiceRequestStatus = ServiceRequestStatus.Completed, Value = 12
+                    ServiceId = service.Id, ExternalServerId = seed.Server.Id, ServiceRequestStatus = ServiceRequestStatus.Completed, Value = 12
                 });
-            var x1 = add(T(3, 2), ExternalServiceRequestStatus.Success, d.C1, d.Shop, d.Pay);
-            var x2 = add(T(3, 6), ExternalServiceRequestStatus.Success, d.Bank, d.C2, d.Topup);
-            add(T(3, 7), ExternalServiceRequestStatus.Error, d.C1, d.Shop, d.Pay);
-            add(T(5, 1), ExternalServiceRequestStatus.Success, d.C1, d.Shop, d.Pay);
+            var x1 = add(T(3, 2), ExternalServiceRequestStatus.Success, seed.C1, seed.Shop, seed.Pay);
+            var x2 = add(T(3, 6), ExternalServiceRequestStatus.Success, seed.Bank, seed.C2, seed.Topup);
+            add(T(3, 7), ExternalServiceRequestStatus.Error, seed.C1, seed.Shop, seed.Pay);
+            add(T(5, 1), ExternalServiceRequestStatus.Success, seed.C1, seed.Shop, seed.Pay);
 
             var report = new ExternalRequestsReport { DateFrom = March, DateTo = April };
             layer.ExternalRequestsReportBuilder.FillReport(report);
@@ -308,18 +308,18 @@ namespace Brarovo.Card.Tests
         {
             var report = new OperationsListReport { DateFrom = March, DateTo = April };
             layer.OperationsListReportBuilder.FillReport(report);
-            Assert.Equal(new[] { d.O8.Id, d.O6.Id, d.O5.Id, d.O4.Id }, report.Items.Select(i => i.Id));
+            Assert.Equal(new[] { seed.O8.Id, seed.O6.Id, seed.O5.Id, seed.O4.Id }, report.Items.Select(i => i.Id));
             var sale = report.Items[2];
             Assert.Equal(new object[] { "1001", "Shop", "pay", "Sale", true, ServiceRequestStatus.Completed, 20m, T(3, 5) },
                          new object[] { sale.SourceName, sale.DestinationName, sale.ServiceName, sale.ServiceTypeName, sale.IsFinancial,
                                         sale.ServiceRequestStatus, sale.Value, sale.Time });
             var topUp = report.Items[3];
-            Assert.Equal(new object[] { "Bank", "1001", null, false, d.C1.Id }, new object[] { topUp.SourceName, topUp.DestinationName, topUp.ServiceTypeId, topUp.IsFinancial, topUp.DestinationId });
+            Assert.Equal(new object[] { "Bank", "1001", null, false, seed.C1.Id }, new object[] { topUp.SourceName, topUp.DestinationName, topUp.ServiceTypeId, topUp.IsFinancial, topUp.DestinationId });
             Assert.Equal(ServiceRequestStatus.Aborted, report.Items[0].ServiceRequestStatus);
 
             report = new OperationsListReport { DateFrom = March, DateTo = April, IncludeDeletedCards = true };
             layer.OperationsListReportBuilder.FillReport(report);
-            Assert.Equal(new[] { d.O8.Id, d.O7.Id, d.O6.Id, d.O5.Id, d.O4.Id }, report.Items.Select(i => i.Id));
+            Assert.Equal(new[] { seed.O8.Id, seed.O7.Id, seed.O6.Id, seed.O5.Id, seed.O4.Id }, report.Items.Select(i => i.Id));
             Assert.True(report.Items[1].IsSourceDeleted);
         }
     }

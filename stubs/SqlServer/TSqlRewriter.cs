@@ -47,20 +47,20 @@ namespace Brarovo.Card.Stubs.SqlServer
                 return sql;
             }
             List<Token> tokens = Tokenize(sql);
-            // a. if exists (subquery) select 1 else select 0  ->  select case when exists (subquery) then 1 else 0 end
+            // if exists (subquery) select 1 else select 0  ->  select case when exists (subquery) then 1 else 0 end
             RewriteIfExists(tokens);
-            // b. datediff(ss, a, b), datepart(dd, x): the bare unit keyword becomes a string literal (getdate(), newid() are installed functions)
-            // c. IsDeleted <> 1, IsDeleted = 0: nothing to rewrite, boolean-integer operators are installed
+            // datediff(ss, a, b), datepart(dd, x): the bare unit keyword becomes a string literal (getdate(), newid() are installed functions)
+            // IsDeleted <> 1, IsDeleted = 0: nothing to rewrite, boolean-integer operators are installed
             RewriteDateUnits(tokens);
-            // e. count(...)  ->  cast(count(...) as int), SQL Server's count is a 32-bit int
+            // count(...)  ->  cast(count(...) as int), SQL Server's count is a 32-bit int
             RewriteCount(tokens);
-            // f. uniqueidentifier -> uuid, nvarchar(n) -> varchar(n), nvarchar(max) -> text, bit -> boolean, datetime -> timestamp
+            // uniqueidentifier -> uuid, nvarchar(n) -> varchar(n), nvarchar(max) -> text, bit -> boolean, datetime -> timestamp
             RewriteTypes(tokens);
-            // f. primary key nonclustered (or clustered)  ->  primary key
+            // primary key nonclustered (or clustered)  ->  primary key
             RewriteClustered(tokens);
-            // f. alter table T alter column C type [not] null  ->  alter column C type type, alter column C set/drop not null
+            // alter table T alter column C type [not] null  ->  alter column C type type, alter column C set/drop not null
             RewriteAlterColumn(tokens);
-            // d. expr 'Alias' / expr Alias / expr as Alias  ->  expr AS "Alias" (case kept in the outer select list)
+            // expr 'Alias' / expr Alias / expr as Alias  ->  expr AS "Alias" (case kept in the outer select list)
             RewriteAliases(tokens);
             return string.Concat(tokens.Select(t => t.Text));
         }
