@@ -35,7 +35,7 @@ namespace Brarovo.Card.Hibernate.Reporting
                 .SetResultTransformer( new AliasToEntityMapResultTransformer() )
                 .List();
             var items = new Dictionary<ItemKey, TItem>();
-            processResult( result, items );
+            ProcessResult( result, items );
             foreach ( var item in items.Values )
             {
                 report.Items.Add( item );

@@ -16,12 +16,12 @@ namespace Brarovo.Card.Hibernate.Reporting
         /// Subclasses turn raw query rows into items keyed by ItemKey, so rows sharing a key merge
         /// into one item.
         /// </summary>
-        protected abstract void processResult( IList result, IDictionary<ItemKey, TItem> items );
+        protected abstract void ProcessResult( IList result, IDictionary<ItemKey, TItem> items );
         protected abstract string GetAdditionalSelect();
         protected abstract string GetAdditionalGrouping();
 
         protected const string CardExternalIdParam = "CardExternalId";
-        protected const string CardNumber = "CardNumber";
+        protected const string CardNumberParam = "CardNumber";
         protected const string ActivityParam = "Activity";
         protected const string GroupIdParam = "GroupId";        
         protected const string GroupNameParam = "GroupName";
@@ -47,7 +47,7 @@ namespace Brarovo.Card.Hibernate.Reporting
         {
             item.CardId = GetGuid( row, CardIdParam );
             item.CardExternalId = HibernateUtil.GetRowItem<string>( row, CardExternalIdParam );
-            item.CardNumber = HibernateUtil.GetRowItem<string>( row, CardNumber );
+            item.CardNumber = HibernateUtil.GetRowItem<string>( row, CardNumberParam );
             // Direct cast: the Activity value must be present and convertible to ActivityStatus,
             // or this throws.
             item.CardActivityStatus = (ActivityStatus)row[ActivityParam];

@@ -84,7 +84,7 @@ namespace Brarovo.Card.Hibernate.Reporting
             }
         }
 
-        protected void TryProcessCard( ExpensesPerPeriodReport report, object cardObject, DateTime opDate, decimal value, List<Guid> fixedFilter, Dictionary<CardAccessor, ExpensesPerPeriodItem> resultMap )
+        protected void TryProcessCard( ExpensesPerPeriodReport report, object cardObject, DateTime opDate, decimal value, List<Guid> organizationFilter, Dictionary<CardAccessor, ExpensesPerPeriodItem> resultMap )
         {
             if ( cardObject is CardAccessor )
             {
@@ -94,11 +94,11 @@ namespace Brarovo.Card.Hibernate.Reporting
                 {
                     return;
                 }
-                processCard( report, opDate, value, fixedFilter, card, resultMap );
+                ProcessCard( report, opDate, value, organizationFilter, card, resultMap );
             }
         }
 
-        private static void processCard( ExpensesPerPeriodReport report, DateTime opDate, decimal value, ICollection<Guid> organizationFilter, CardAccessor card, IDictionary<CardAccessor, ExpensesPerPeriodItem> resultMap )
+        private static void ProcessCard( ExpensesPerPeriodReport report, DateTime opDate, decimal value, ICollection<Guid> organizationFilter, CardAccessor card, IDictionary<CardAccessor, ExpensesPerPeriodItem> resultMap )
         {
             // A non-empty organization filter drops cards with no active owner or no active
             // organization.
@@ -154,8 +154,7 @@ namespace Brarovo.Card.Hibernate.Reporting
             // Sums for the same card and date add up, e.g. 5 and 7 on one day give 12.
             if ( item.PeriodResults.ContainsKey( opDate ) )
             {
-                var temp = item.PeriodResults[opDate];
-                item.PeriodResults[opDate] = temp + value;
+                item.PeriodResults[opDate] += value;
             }
             else
             {

@@ -19,34 +19,33 @@ namespace Brarovo.Card.Hibernate.Reporting {
 		}
 
 		/// <summary>
-		/// Column positions must match the query's select list; index 24 is read out of order and 9
-		/// to 14 hold the counter, with 11 to 14 combined into one validated value.
+		/// Column positions must match the query's select list; the four counter value columns are
+		/// combined into one validated value.
 		/// </summary>
 		private static CardCountersItem GetItem(object[] row) {
-			var item = new CardCountersItem {
-				Id = HibernateUtil.GetGuid(row, 0),
-				ExternalId = HibernateUtil.GetRowItem<string>(row, 1),
-				Number = HibernateUtil.GetRowItem<string>(row, 2),
-				ActivationDate = HibernateUtil.GetNullableDateTime(row, 3),
-				DeactivationDate = HibernateUtil.GetNullableDateTime(row, 4),
-                WhenActivated = HibernateUtil.GetNullableDateTime(row, 5),
-                WhenDeactivated = HibernateUtil.GetNullableDateTime(row, 6),
-                WhenBlocked = HibernateUtil.GetNullableDateTime(row, 7),
-                WhenUnBlocked = HibernateUtil.GetNullableDateTime(row, 8),
-				WhenCreated = HibernateUtil.GetNullableDateTime(row, 24),
-				CounterId = HibernateUtil.GetGuid(row, 9),
-				CounterCode = HibernateUtil.GetRowItem<string>(row, 10),
-				CounterTypeId = HibernateUtil.GetGuid(row, 15),
-				CounterTypeName = HibernateUtil.GetRowItem<string>(row, 16),
-				AccessorGroupId = HibernateUtil.GetGuid(row, 17),
-				AccessorGroupName = HibernateUtil.GetRowItem<string>(row, 18),
-				Activity = (ActivityStatus)row[19],
-				IsCardDeleted = HibernateUtil.GetBool(row, 20),
-				ClienId = HibernateUtil.GetNullableGuid(row, 21),
-				ClientName = HibernateUtil.GetRowItem<string>(row, 22),
-				CounterValue = CountersUtil.GetValidatedValue(row, 11, 12, 13, 14)
+			return new CardCountersItem {
+				Id = HibernateUtil.GetGuid(row, CardId),
+				ExternalId = HibernateUtil.GetRowItem<string>(row, CardExternalId),
+				Number = HibernateUtil.GetRowItem<string>(row, CardNumber),
+				ActivationDate = HibernateUtil.GetNullableDateTime(row, ActivationDate),
+				DeactivationDate = HibernateUtil.GetNullableDateTime(row, DeactivationDate),
+                WhenActivated = HibernateUtil.GetNullableDateTime(row, WhenActivated),
+                WhenDeactivated = HibernateUtil.GetNullableDateTime(row, WhenDeactivated),
+                WhenBlocked = HibernateUtil.GetNullableDateTime(row, WhenBlocked),
+                WhenUnBlocked = HibernateUtil.GetNullableDateTime(row, WhenUnBlocked),
+				WhenCreated = HibernateUtil.GetNullableDateTime(row, WhenCreated),
+				CounterId = HibernateUtil.GetGuid(row, CounterId),
+				CounterCode = HibernateUtil.GetRowItem<string>(row, CounterCode),
+				CounterTypeId = HibernateUtil.GetGuid(row, TypeId),
+				CounterTypeName = HibernateUtil.GetRowItem<string>(row, TypeName),
+				AccessorGroupId = HibernateUtil.GetGuid(row, GroupId),
+				AccessorGroupName = HibernateUtil.GetRowItem<string>(row, GroupName),
+				Activity = (ActivityStatus)row[CardActivity],
+				IsCardDeleted = HibernateUtil.GetBool(row, IsCardDeleted),
+				ClienId = HibernateUtil.GetNullableGuid(row, ClientId),
+				ClientName = HibernateUtil.GetRowItem<string>(row, ClientName),
+				CounterValue = CountersUtil.GetValidatedValue(row, DefaultValue, CounterValue, ExpireDate, IsActive)
 			};
-			return item;
 		}
 	}
 }

@@ -126,13 +126,13 @@ namespace Brarovo.Card.Hibernate.Reporting {
 		}
 
 		private Dictionary<Guid, decimal> GetInitialBalances(CardOperationTurnoverReport report) {
-			var itemsByCard = new Dictionary<Guid, decimal>();
+			var balancesByCard = new Dictionary<Guid, decimal>();
 			foreach (CardOperationTurnoverItem item in report.Items) {
 				// With grouping by card there is one item per card, so assigning rather than
 				// adding is enough.
-				itemsByCard[item.CardId] = item.Sum;
+				balancesByCard[item.CardId] = item.Sum;
 			}
-			return itemsByCard;
+			return balancesByCard;
 		}
 
 		/// <summary>
@@ -167,15 +167,15 @@ namespace Brarovo.Card.Hibernate.Reporting {
 		                                                        bool income) {
 			// Items are keyed per card in the initial pass and per request otherwise, so several
 			// rows of one request add into a single item.
-			Guid requestId = report.CalculateInitialBalances
+			Guid itemKey = report.CalculateInitialBalances
 				                 ? HibernateUtil.GetGuid(row, CARD_ID)
 				                 : HibernateUtil.GetGuid(row, REQUEST_ID);
 			CardOperationTurnoverItem item;
-			if (items.ContainsKey(requestId))
-				item = items[requestId];
+			if (items.ContainsKey(itemKey))
+				item = items[itemKey];
 			else {
 				item = CreateNewItem(report, row);
-				items.Add(requestId, item);
+				items.Add(itemKey, item);
 			}
 
 			// Income adds and expense subtracts, so Sum is a signed net amount.

@@ -14,7 +14,7 @@ namespace Brarovo.Card.Hibernate.Reporting
     {
         private const string UsagesNumParam = "UsagesNum";
 
-        protected override void processResult(IList result, IDictionary<ItemKey, CardUsageReportItem> items)
+        protected override void ProcessResult(IList result, IDictionary<ItemKey, CardUsageReportItem> items)
         {
             foreach (IDictionary row in result)
             {
@@ -44,7 +44,7 @@ namespace Brarovo.Card.Hibernate.Reporting
 
         protected override string GetAdditionalSelect()
         {
-            // Adds the usage count column that processResult reads under the name UsagesNum; the
+            // Adds the usage count column that ProcessResult reads under the name UsagesNum; the
             // alias must match UsagesNumParam.
             return ",count(distinct r.Id) 'UsagesNum'";
         }

@@ -39,7 +39,7 @@ namespace Brarovo.Card.Hibernate.Reporting
             // several rows and gets a single item.
             foreach (object[] row in rows)
             {
-                var cardId = HibernateUtil.GetGuid(row, 0);
+                var cardId = HibernateUtil.GetGuid(row, CardId);
                 if (!existCards.ContainsKey(cardId))
                 {
                     var item = CreateNewItem(row);
@@ -53,20 +53,20 @@ namespace Brarovo.Card.Hibernate.Reporting
 
         private static void AddCounterValue(IDictionary<Guid, CounterType> typeById, object[] row, ConfigurableCardCountersItem item)
         {
-            var counterTypeId = HibernateUtil.GetGuid(row, 15);
+            var counterTypeId = HibernateUtil.GetGuid(row, TypeId);
             // A text counter is stored as a single text value; otherwise numeric values are
             // computed per value retriever type.
-            if (HibernateUtil.GetBool(row, 23))
+            if (HibernateUtil.GetBool(row, IsTextValue))
             {
                 // Assigning by key means a later row for the same counter type replaces the
                 // earlier value.
-                item.CounterInfoByCounterType[counterTypeId] = new List<CounterInfo> { new CounterInfo { TextValue = HibernateUtil.GetRowItem<string>(row, 10), IsTextValue = true } };
+                item.CounterInfoByCounterType[counterTypeId] = new List<CounterInfo> { new CounterInfo { TextValue = HibernateUtil.GetRowItem<string>(row, CounterCode), IsTextValue = true } };
             }
             else
             {
-                decimal? sum = HibernateUtil.GetNullableDecimal(row, 26);
-                decimal? amount = HibernateUtil.GetNullableDecimal(row, 25);
-                var countUsedWhenCardsUsed = CountersUtil.GetValidatedValue(row, 11, 12, 13, 14);
+                decimal? sum = HibernateUtil.GetNullableDecimal(row, MaxLimit);
+                decimal? amount = HibernateUtil.GetNullableDecimal(row, MinLimit);
+                var countUsedWhenCardsUsed = CountersUtil.GetValidatedValue(row, DefaultValue, CounterValue, ExpireDate, IsActive);
 
                 item.CounterInfoByCounterType[counterTypeId] = new List<CounterInfo>();
 
@@ -95,22 +95,22 @@ namespace Brarovo.Card.Hibernate.Reporting
         {
             return new ConfigurableCardCountersItem
                    {
-                       Id = HibernateUtil.GetGuid(row, 0),
-                       ExternalId = HibernateUtil.GetRowItem<string>(row, 1),
-                       Number = HibernateUtil.GetRowItem<string>(row, 2),
-                       ActivationDate = HibernateUtil.GetNullableDateTime(row, 3),
-                       DeactivationDate = HibernateUtil.GetNullableDateTime(row, 4),
-                       WhenActivated = HibernateUtil.GetNullableDateTime(row, 5),
-                       WhenDeactivated = HibernateUtil.GetNullableDateTime(row, 6),
-                       WhenBlocked = HibernateUtil.GetNullableDateTime(row, 7),
-                       WhenUnBlocked = HibernateUtil.GetNullableDateTime(row, 8),
-                       WhenCreated = HibernateUtil.GetNullableDateTime(row, 24),
-                       AccessorGroupId = HibernateUtil.GetGuid(row, 17),
-                       AccessorGroupName = HibernateUtil.GetRowItem<string>(row, 18),
-                       Activity = (ActivityStatus)row[19],
-                       IsCardDeleted = HibernateUtil.GetBool(row, 20),
-                       ClienId = HibernateUtil.GetNullableGuid(row, 21),
-                       ClientName = HibernateUtil.GetRowItem<string>(row, 22)
+                       Id = HibernateUtil.GetGuid(row, CardId),
+                       ExternalId = HibernateUtil.GetRowItem<string>(row, CardExternalId),
+                       Number = HibernateUtil.GetRowItem<string>(row, CardNumber),
+                       ActivationDate = HibernateUtil.GetNullableDateTime(row, ActivationDate),
+                       DeactivationDate = HibernateUtil.GetNullableDateTime(row, DeactivationDate),
+                       WhenActivated = HibernateUtil.GetNullableDateTime(row, WhenActivated),
+                       WhenDeactivated = HibernateUtil.GetNullableDateTime(row, WhenDeactivated),
+                       WhenBlocked = HibernateUtil.GetNullableDateTime(row, WhenBlocked),
+                       WhenUnBlocked = HibernateUtil.GetNullableDateTime(row, WhenUnBlocked),
+                       WhenCreated = HibernateUtil.GetNullableDateTime(row, WhenCreated),
+                       AccessorGroupId = HibernateUtil.GetGuid(row, GroupId),
+                       AccessorGroupName = HibernateUtil.GetRowItem<string>(row, GroupName),
+                       Activity = (ActivityStatus)row[CardActivity],
+                       IsCardDeleted = HibernateUtil.GetBool(row, IsCardDeleted),
+                       ClienId = HibernateUtil.GetNullableGuid(row, ClientId),
+                       ClientName = HibernateUtil.GetRowItem<string>(row, ClientName)
                    };
         }
     }

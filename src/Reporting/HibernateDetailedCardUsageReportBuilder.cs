@@ -15,7 +15,7 @@ namespace Brarovo.Card.Hibernate.Reporting
         private const string RequestIdParam = "RequestIdParam";
         private const string ClientRequestIdParam = "ClientRequestIdParam";
 
-        protected override void processResult(IList result, IDictionary<ItemKey, DetailedCardUsageReportItem> items)
+        protected override void ProcessResult(IList result, IDictionary<ItemKey, DetailedCardUsageReportItem> items)
         {
             foreach (IDictionary row in result)
             {
@@ -51,7 +51,7 @@ namespace Brarovo.Card.Hibernate.Reporting
 
         protected override string GetAdditionalSelect()
         {
-            // The aliases must match the constants read in processResult.
+            // The aliases must match the constants read in ProcessResult.
             return string.Format(
                 ", r.Time '{0}', r.Id '{1}', r.ClientRequestId {2} ",
                 TimeParam,

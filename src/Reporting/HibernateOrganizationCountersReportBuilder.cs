@@ -48,7 +48,7 @@ namespace Brarovo.Card.Hibernate.Reporting
 			var counterTypesFilter = HibernateUtil.GetFilter(report.CounterTypes, "ct.Id", false);
 			IList accountCounters = null;
 			IList accountableCounters = null;
-			Action<NHibernate.ISession> transaction =
+			Action<NHibernate.ISession> action =
 				session =>
 				{
 					accountCounters = session.CreateQuery(
@@ -58,7 +58,7 @@ namespace Brarovo.Card.Hibernate.Reporting
 						string.Format(Resources.SelectOrgAccountableCounters, counterTypesFilter))
 						.List();
 				};
-			ExecuteReport(transaction);
+			ExecuteReport(action);
 			FillItems(report, accountCounters);
 			FillItems(report, accountableCounters);
 		}
@@ -78,7 +78,7 @@ namespace Brarovo.Card.Hibernate.Reporting
 
 		private static OrganizationCountersItem GetItem(object[] row)
 		{
-			var result = new OrganizationCountersItem
+			return new OrganizationCountersItem
 			             	{
 			             		Id = HibernateUtil.GetGuid(row, OrgId),
 			             		ExternalId = HibernateUtil.GetRowItem<string>(row, OrgExternalId),
@@ -89,7 +89,6 @@ namespace Brarovo.Card.Hibernate.Reporting
 			             		CounterTypeName = HibernateUtil.GetRowItem<string>(row, TypeName),
 			             		CounterValue = CountersUtil.GetValidatedValue(row, DefaultValue, CounterValue, ExpireDate, IsActive),
 			             	};
-			return result;
 		}
 
 		#endregion

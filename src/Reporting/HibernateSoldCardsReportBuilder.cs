@@ -43,10 +43,10 @@ namespace Brarovo.Card.Hibernate.Reporting
                                                                ? ""
                                                                : HibernateUtil.GetDeletionStringFilter("acbl", false);
 
-                                  var placeholdersFilter = HibernateUtil.GetFilter(report.AccessorGroups, "gr.Id");
+                                  var groupsFilter = HibernateUtil.GetFilter(report.AccessorGroups, "gr.Id");
                                   var filter = HibernateUtil.And(false,
                                                                 deleteStringFilter,
-                                                                placeholdersFilter);
+                                                                groupsFilter);
 
 
                                   // The two positional parameters bound after the filter is

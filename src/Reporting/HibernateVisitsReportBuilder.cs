@@ -94,8 +94,8 @@ namespace Brarovo.Card.Hibernate.Reporting
 																   ? ""
 																   : HibernateUtil.GetDeletionStringFilter("acbl", false);
 
-			              		var placeholdersFilter = HibernateUtil.GetFilter(report.AccessorGroups, "gr.Id");
-			              		var filter = HibernateUtil.And(false, deleteStringFilter, placeholdersFilter);
+			              		var groupsFilter = HibernateUtil.GetFilter(report.AccessorGroups, "gr.Id");
+			              		var filter = HibernateUtil.And(false, deleteStringFilter, groupsFilter);
 
 			              		initialRows = session.CreateSQLQuery(string.Format(Resources.SelectInitialCounts, filter))
                                     .SetGuid(0, cameServiceId)
@@ -164,11 +164,11 @@ namespace Brarovo.Card.Hibernate.Reporting
 					var value = new VisitsReportItem();
 					if (items.ContainsKey(key))
 					{
-						var half = items[key];
-						value.CameCount = half.CameDistinct;
+						var counts = items[key];
+						value.CameCount = counts.CameDistinct;
 						// For example 25 present before the hour, 10 arrivals and 4 departures
 						// give 31, which becomes the starting value for the next hour.
-						value.PresentCount = initialPresent + half.Came - half.Left;
+						value.PresentCount = initialPresent + counts.Came - counts.Left;
 						initialPresent = value.PresentCount;
 					}
 					else
