@@ -45,7 +45,7 @@ namespace Brarovo.Card.Hibernate.DAL
 
             RunSafeTransacted(session =>
             {
-                res = GreateCriteria<Organization>(session, accountType, "Name").List<String>();
+                res = CreateCriteria<Organization>(session, accountType, "Name").List<String>();
             }, "Can't get organizations for account type {0}", "Невозможно получить организации для типа счета {0}.", accountType);
 
             return res;
@@ -56,7 +56,7 @@ namespace Brarovo.Card.Hibernate.DAL
             IList<String> res = null;
             RunSafeTransacted(session =>
             {
-                res = GreateCriteria<CardAccessor>(session, accountType, "ExternalId").List<String>();
+                res = CreateCriteria<CardAccessor>(session, accountType, "ExternalId").List<String>();
             }, "Can't get cards for account type {0}", "Невозможно получить карты для типа счета {0}.", accountType);
 
             return res;
@@ -94,7 +94,7 @@ and (t.IsDeleted <> 1 or t.IsDeleted is null)
         /// Filters on both the entity's own deletion flag and that of each joined account. A name
         /// can appear once per matching account, since no distinct projection is applied.
         /// </summary>
-        protected ICriteria GreateCriteria<T>(ISession session, AccountType accountType, string projectionName) where T : Accountable
+        protected ICriteria CreateCriteria<T>(ISession session, AccountType accountType, string projectionName) where T : Accountable
         {
             return session.CreateCriteria(typeof(T))
                 .Add(GetDeletionCriterion())

@@ -60,10 +60,10 @@ namespace Brarovo.Card.Hibernate.DAL
                 {
                     // Account types reach counters through their template, which is aliased "acc"
                     // for AddAccountFilter.
-                    var critea = session.CreateCriteria(typeof(AccountType), "at")
+                    var criteria = session.CreateCriteria(typeof(AccountType), "at")
                         .CreateAlias("at.Template", "acc");
 
-                    var thisSetList = AddAccountFilter(critea, counterType.Id, "acc")
+                    var thisSetList = AddAccountFilter(criteria, counterType.Id, "acc")
                         .Add(HibernateUtil.GetDeletionCriterion("at"))
                         .SetProjection(Projections.Property("at.Name")).List<string>();
                     AddNewElements(res, thisSetList);
@@ -129,8 +129,8 @@ namespace Brarovo.Card.Hibernate.DAL
 
         private static ICriteria GetAccountCounterCriteria<T>(ISession session, Guid id, string projection) where T : Accountable
         {
-            var critea = session.CreateCriteria(typeof(T), "obj");
-            return AddAccountCountersFilter(critea, id, "obj")
+            var criteria = session.CreateCriteria(typeof(T), "obj");
+            return AddAccountCountersFilter(criteria, id, "obj")
                 .SetProjection(Projections.Property("obj." + projection));
         }
 
@@ -146,8 +146,8 @@ namespace Brarovo.Card.Hibernate.DAL
 
         private static ICriteria GetAccountableCountersCriteria<T>(ISession session, Guid id, string projection) where T : Accountable
         {
-            var critea = session.CreateCriteria(typeof(T), "obj");
-            return AddAccountableCountersFilter(critea, id, "obj")
+            var criteria = session.CreateCriteria(typeof(T), "obj");
+            return AddAccountableCountersFilter(criteria, id, "obj")
                 .SetProjection(Projections.Property("obj." + projection));
         }
 
